@@ -26,7 +26,8 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (Component c in go.components.ToArray()) Destroy(c);
-                foreach (Transform child in go.transform.children.ToArray()) Destroy(child.gameObject);
+                foreach (Transform child in go.transform.children.ToArray())
+                    if (child != null) Destroy(child.gameObject);
             }
             else if (obj is MonoBehaviour b)
             {
@@ -68,7 +69,14 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        public GameObject gameObject { get; internal set; }
+        private GameObject owner;
+
+        // As in Unity, a destroyed component can't be reached through.
+        public GameObject gameObject
+        {
+            get => destroyed ? throw new InvalidOperationException($"'{name}' has been destroyed") : owner;
+            internal set => owner = value;
+        }
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() where T : class =>
