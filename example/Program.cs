@@ -40,7 +40,7 @@ while ((line = Console.ReadLine()) != null)
                 RandEventSystem.instance.SetRandomEvent(a[1] == "start" ? new RandomEvent { m_name = "raid" } : null);
                 break;
             case "set":
-                plugin.Config[new ConfigDefinition("General", a[1])].SetSerializedValue(a[2]);
+                plugin.Config[new ConfigDefinition("General", a[1])].SetSerializedValue(string.Join(" ", a[2..]));
                 break;
             default:
                 Console.WriteLine($"error: unknown command '{line}'");
