@@ -37,7 +37,7 @@ while ((line = Console.ReadLine()) != null)
                 doors[a[1]].Interact(Player.m_localPlayer, false, a[0] == "shift-e");
                 break;
             case "raid":
-                RandEventSystem.instance.SetRandomEvent(a[1] == "start" ? new RandomEvent { m_name = "raid" } : null);
+                RandEventSystem.instance.SetRandomEvent(a[1] == "start" ? new RandomEvent() : null);
                 break;
             case "set":
                 plugin.Config[new ConfigDefinition("General", a[1])].SetSerializedValue(string.Join(" ", a[2..]));

@@ -56,10 +56,7 @@ public class Player : Humanoid
     private void Awake() => m_localPlayer = this;
 }
 
-public class RandomEvent
-{
-    public string m_name;
-}
+public class RandomEvent { }
 
 public class RandEventSystem
 {

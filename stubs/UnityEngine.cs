@@ -163,7 +163,7 @@ namespace UnityEngine
     {
         public Vector3 size;
 
-        public Bounds bounds => new Bounds { center = transform.position, size = size };
+        public Bounds bounds => new Bounds { size = size };
 
         public Vector3 ClosestPoint(Vector3 point)
         {
@@ -177,7 +177,6 @@ namespace UnityEngine
 
     public struct Bounds
     {
-        public Vector3 center;
         public Vector3 size;
     }
 
