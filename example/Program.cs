@@ -26,6 +26,10 @@ while ((line = Console.ReadLine()) != null)
                 bool key = a[^1] == "key";
                 doors[a[1]] = PieceBuilder.BuildDoor(a[1], F(a[2]), F(a[3]), a.Length > (key ? 5 : 4) ? F(a[4]) : 2f, key);
                 break;
+            case "remove":
+                UnityEngine.Object.Destroy(doors[a[1]].gameObject);
+                doors.Remove(a[1]);
+                break;
             case "player":
                 (Player.m_localPlayer ?? new GameObject("Player").AddComponent<Player>()).transform.position = new Vector3(F(a[1]), 0f, F(a[2]));
                 break;

@@ -52,8 +52,8 @@ namespace AutoDoors
             public bool SuppressNextEffect;
             // Other door pieces (usually just one - the other half of a double door) this
             // piece is always opened/closed with. Found automatically via ScanForPartners
-            // whenever PairDoubleDoors is on; re-scanned periodically while none were found,
-            // in case a neighbouring door wasn't built/streamed in yet.
+            // whenever PairDoubleDoors is on; re-scanned periodically while none were found
+            // or one was destroyed, in case a neighbouring door wasn't built/streamed in yet.
             public List<Door> Partners;
             public float PartnersLastScanned = -999f;
             // Throttles the "close suppressed because a partner is still in range"
@@ -426,13 +426,13 @@ namespace AutoDoors
 
         // Finds other tracked doors sitting within MaxPairDistance of this one and records
         // them as its double-door partners. Throttled per-door: once partners are found the
-        // scan stops, otherwise it retries every few seconds in case a partner was still
-        // loading.
+        // scan stops until one of them is destroyed, otherwise it retries every few seconds in
+        // case a partner was still loading.
         private void ScanForPartners(Door door, DoorTracking tracking)
         {
-            // The scan stops for good once any partner is found. A partner built later next to an
-            // already-paired door is never added.
-            if (tracking.Partners != null && tracking.Partners.Count > 0) return;
+            // The scan stops once any partner is found, as long as none of them is destroyed. A
+            // partner built later next to an already-paired door is added only after that.
+            if (tracking.Partners != null && tracking.Partners.Count > 0 && !tracking.Partners.Exists(p => p == null)) return;
             // Retries are throttled to one every 5 seconds. The -999 starting value lets the first
             // scan run immediately.
             if (Time.time - tracking.PartnersLastScanned < 5f) return;

@@ -154,6 +154,12 @@ public class AutoDoorsTests : IDisposable
         Walk(20f, 0f, 1f);
         Assert.Equal(0, State(left));
         Assert.Equal(0, State(right));
+        // The right half is removed and built again: the left half pairs with the new one.
+        UnityEngine.Object.Destroy(right.gameObject);
+        right = Build("right", 4f, 0f);
+        Run(5f);
+        Walk(9.5f, 0f, 0.5f);                 // only the new right half is in range
+        Assert.Equal(1, State(left));
     }
 
     [Fact]
