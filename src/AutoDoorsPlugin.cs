@@ -218,8 +218,7 @@ namespace AutoDoors
             // for closing stops the edge flapping: once outside this wider circle, a door
             // only closes if CloseDelaySeconds is 0 (immediate) or if you've been
             // continuously outside this circle for the full CloseDelaySeconds.
-            const float closeRangeMultiplier
-                = 1.15f;
+            const float closeRangeMultiplier = 1.15f;
             float closeRadius = openRange * closeRangeMultiplier;
             float closeRadiusSq = closeRadius * closeRadius;
 
