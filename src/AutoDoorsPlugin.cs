@@ -577,11 +577,11 @@ namespace AutoDoors
 
     internal static class ConfigLogDump
     {
-        internal static void Schedule(BaseUnityPlugin plugin, BepInEx.Logging.ManualLogSource log)
+        internal static void Schedule(BaseUnityPlugin plugin, ManualLogSource log)
         {
             plugin.StartCoroutine(Run(plugin, log));
         }
-        private static IEnumerator Run(BaseUnityPlugin plugin, BepInEx.Logging.ManualLogSource log)
+        private static IEnumerator Run(BaseUnityPlugin plugin, ManualLogSource log)
         {
             // The two frame waits give the binds in Awake time to finish before the config is
             // read.
